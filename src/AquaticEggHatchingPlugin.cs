@@ -55,6 +55,6 @@ namespace AquaticEggHatching
 
         void Update() => ConfigSync.Tick();
 
-        void OnDestroy() => _harmony?.UnpatchSelf();
+        void OnDestroy() => _harmony?.UnpatchAll(Guid);
     }
 }
