@@ -39,9 +39,9 @@ namespace AquaticEggHatching.Example
             var net = ZNet.StartSession(server: true);
             ZRoutedRpc.instance.PeerJoined(2L);
             var sent = ZRoutedRpc.instance.m_sent.Last();
-            var pkg = new ZPackage(((ZPackage)sent.args[0]).GetArray());   // as it reaches the peer
-            Console.WriteLine($"  snapshot for peer {sent.target}, protocol {pkg.ReadInt()}:");
-            for (int n = pkg.ReadInt(); n > 0; n--) Console.WriteLine($"    {pkg.ReadString()} = {pkg.ReadString()}");
+            var (protocol, values) = Received(sent.args[0]);
+            Console.WriteLine($"  snapshot for peer {sent.target}, protocol {protocol}:");
+            foreach (var pair in values) Console.WriteLine($"    {pair.Key} = {pair.Value}");
             Object.Destroy(net.gameObject);
             Frame();
 
@@ -100,6 +100,16 @@ namespace AquaticEggHatching.Example
             s_scene.Add(go);
             go.SendMessage("Start");
             return egg;
+        }
+
+        /// <summary>A sent snapshot as the peer reads it from the bytes that reach it: the protocol, then each key and value.</summary>
+        public static (int protocol, Dictionary<string, string> values) Received(object sent)
+        {
+            var pkg = new ZPackage(((ZPackage)sent).GetArray());
+            int protocol = pkg.ReadInt();
+            var values = new Dictionary<string, string>();
+            for (int n = pkg.ReadInt(); n > 0; n--) values.Add(pkg.ReadString(), pkg.ReadString());
+            return (protocol, values);
         }
 
         static void Play(EggGrow egg)

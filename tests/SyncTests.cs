@@ -24,16 +24,6 @@ namespace AquaticEggHatching.Tests
             return pkg;
         }
 
-        /// <summary>A sent snapshot as the peer reads it.</summary>
-        static Dictionary<string, string> Received(object sent)
-        {
-            var pkg = new ZPackage(((ZPackage)sent).GetArray());
-            Assert.Equal(ConfigSync.Protocol, pkg.ReadInt());
-            var values = new Dictionary<string, string>();
-            for (int n = pkg.ReadInt(); n > 0; n--) values.Add(pkg.ReadString(), pkg.ReadString());
-            return values;
-        }
-
         static void EndSession(ZNet net)
         {
             UnityEngine.Object.Destroy(net.gameObject);
@@ -50,12 +40,13 @@ namespace AquaticEggHatching.Tests
                 rpc.PeerJoined(7L);
                 var joined = Assert.Single(rpc.m_sent);
                 Assert.Equal((7L, ConfigSync.Rpc), (joined.target, joined.method));
-                var snapshot = Received(joined.args[0]);
+                var (protocol, snapshot) = Program.Received(joined.args[0]);
+                Assert.Equal(ConfigSync.Protocol, protocol);
                 Assert.Equal(7, snapshot.Count);
                 Assert.Equal("0.5", snapshot["WaterMargin"]);
                 Cfg.WaterMargin.Value = 1f;
                 Assert.Equal(0L, rpc.m_sent[1].target);
-                Assert.Equal("1", Received(rpc.m_sent[1].args[0])["WaterMargin"]);
+                Assert.Equal("1", Program.Received(rpc.m_sent[1].args[0]).values["WaterMargin"]);
             }
             finally { Cfg.WaterMargin.Value = 0.5f; EndSession(net); }
         }
