@@ -5,12 +5,9 @@
  * hooks and logs either the hook count or the failures. Update lets ConfigSync notice the end of a
  * session, and OnDestroy removes every patch made under this plugin's Harmony id.
  */
-using System;
 using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
-using UnityEngine;
 
 namespace AquaticEggHatching
 {
@@ -50,7 +47,7 @@ namespace AquaticEggHatching
             if (report.Failed.Count == 0)
                 Log.Info($"{Name} {Version} ready: {report.Applied.Count} hooks. Aquatic eggs: {Cfg.AquaticEggs.Value}. No-roof eggs: {Cfg.NoRoofEggs.Value}. RequireWater={Cfg.RequireWater.Value}.");
             else
-                Log.Warn($"{Name} {Version}: {report.Applied.Count} hooks attached, {report.Failed.Count} failed: {string.Join("; ", report.Failed.ToArray())}");
+                Log.Warn($"{Name} {Version}: {report.Applied.Count} hooks attached, {report.Failed.Count} failed: {string.Join("; ", report.Failed)}");
         }
 
         void Update() => ConfigSync.Tick();

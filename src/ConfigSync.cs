@@ -7,7 +7,6 @@
  */
 using System.Collections.Generic;
 using BepInEx.Configuration;
-using UnityEngine;
 
 namespace AquaticEggHatching
 {
@@ -50,7 +49,7 @@ namespace AquaticEggHatching
         public static void OnRoutedRpcCreated(ZRoutedRpc rpc)
         {
             if (rpc == null) return;
-            rpc.Register<ZPackage>(Rpc, (System.Action<long, ZPackage>)OnSnapshot);
+            rpc.Register<ZPackage>(Rpc, OnSnapshot);
             rpc.m_onNewPeer += OnNewPeer;
         }
 

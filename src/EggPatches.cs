@@ -110,7 +110,7 @@ namespace AquaticEggHatching
             var kind = EggRules.Classify(names, Cfg.AquaticSet, Cfg.NoRoofSet);
             s_cache[name] = kind;
             if (kind != EggKind.Vanilla)
-                Log.Info("Egg " + name + " (" + string.Join("/", names.ToArray()) + ") uses the "
+                Log.Info("Egg " + name + " (" + string.Join("/", names) + ") uses the "
                          + (kind == EggKind.Aquatic ? "water" : "no-roof") + " rule.");
             return kind;
         }

@@ -1,12 +1,8 @@
 /*
- * Sends the plugin's log messages to the BepInEx log source once Plugin.Awake has set Source, and
- * writes them to the console before that.
+ * Sends the plugin's log messages to the BepInEx log source once AquaticEggHatchingPlugin.Awake has
+ * set Source, and writes them to the console before that.
  */
 using System;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
 
 namespace AquaticEggHatching
 {
