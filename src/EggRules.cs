@@ -61,8 +61,8 @@ namespace AquaticEggHatching
         {
             // A list keeps the names in the order they were found, and Add skips repeats and empty
             // names.
-            var set = new List<string>();
-            void Add(string n) { if (!string.IsNullOrEmpty(n) && !set.Contains(n)) set.Add(n); }
+            var names = new List<string>();
+            void Add(string n) { if (!string.IsNullOrEmpty(n) && !names.Contains(n)) names.Add(n); }
             void AddClean(string raw)
             {
                 var c = Clean(raw);
@@ -84,7 +84,7 @@ namespace AquaticEggHatching
 
             AddClean(grownPrefab);       // the creature the egg hatches into now (MiniChicken, HatchlingDragon)
             AddClean(grownTarget);       // and what that creature grows into (LoxPet, loxpet_LMTY)
-            return set;
+            return names;
         }
 
         public static EggKind Classify(IEnumerable<string> names, ICollection<string> aquatic, ICollection<string> noRoof)
